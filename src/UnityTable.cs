@@ -121,7 +121,7 @@ internal static class UnityTable
               // Text is replaced only if its checksum matches the packed one, so changed or new
               // source lines stay English and are counted; empty text is neither replaced nor
               // counted.
-              if (UnityMod.Crc(cur) == t.Rows[k].Item1) { ed.Add(Tuple.Create(col[0], col[1] - col[0], Field(col[0], t.Rows[k].Item2))); ours++; }
+              if (ZipMod.Crc32(cur) == t.Rows[k].Item1) { ed.Add(Tuple.Create(col[0], col[1] - col[0], Field(col[0], t.Rows[k].Item2))); ours++; }
               else english++;
             }
             else if (len > 0 && !t.Rows.ContainsKey(k)) english++;
