@@ -169,7 +169,7 @@ internal static class TmpStatic
         }
         sf.Trees[i] = tr;
         r.P = ss + sl;
-        if (sf.Version >= 21) r.P += 4 * r.I32();
+        if (sf.Version >= 21) { int deps = r.I32(); r.P += 4 * deps; }
       }
       int no2 = r.I32();
       for (int i = 0; i < no2; i++)
