@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using K4os.Compression.LZ4;
+using SharpCompress.Compressors.LZMA;
 using Xunit;
 using static Util;
 
@@ -121,14 +122,23 @@ public class UnityTests
         Check(File.ReadAllBytes(p[2]));
     }
 
-    [Fact]
-    public void UnityBundleNodeIsEditedAndWrittenBack()
+    // Blocks in LZ4 (kind 2 and 3) or LZMA (kind 1, five property bytes first); the block list is LZ4 in both.
+    [Theory]
+    [InlineData(2)]
+    [InlineData(1)]
+    public void UnityBundleNodeIsEditedAndWrittenBack(int kind)
     {
         byte[] sf = Sf(19, true, true, Objs), res = Enumerable.Range(0, 300).Select(i => (byte)(i % 7)).ToArray(), all = Util.Cat(res, sf);
         Func<byte[], byte[]> lz = b => { var o = new byte[LZ4Codec.MaximumOutputSize(b.Length)]; return o.Take(LZ4Codec.Encode(b, 0, b.Length, o, 0, o.Length)).ToArray(); };
-        byte[] b1 = lz(all.Take(200).ToArray()), b2 = lz(all.Skip(200).ToArray());
+        Func<byte[], byte[]> lzma = b =>
+        {
+            var m = new MemoryStream(); byte[] props;
+            using (var z = new LzmaStream(new LzmaEncoderProperties(), false, m)) { z.Write(b, 0, b.Length); props = z.Properties; }
+            return Util.Cat(props, m.ToArray());
+        };
+        byte[] b1 = (kind == 1 ? lzma : lz)(all.Take(200).ToArray()), b2 = (kind == 1 ? lzma : lz)(all.Skip(200).ToArray());
         Func<string, long, long, byte[]> node = (n, o, s) => Util.Cat(BE((ulong)o, 8), BE((ulong)s, 8), BE(4, 4), Encoding.ASCII.GetBytes(n + "\0"));
-        byte[] info = Util.Cat(new byte[16], BE(2, 4), BE(200, 4), BE((ulong)b1.Length, 4), BE(2, 2), BE((ulong)all.Length - 200, 4), BE((ulong)b2.Length, 4), BE(3, 2),
+        byte[] info = Util.Cat(new byte[16], BE(2, 4), BE(200, 4), BE((ulong)b1.Length, 4), BE((ulong)kind, 2), BE((ulong)all.Length - 200, 4), BE((ulong)b2.Length, 4), BE((ulong)(kind == 1 ? 1 : 3), 2),
             BE(2, 4), node("CAB-1.resS", 0, res.Length), node("CAB-1", res.Length, sf.Length)), ci = lz(info);
         byte[] head = Util.Cat(Encoding.ASCII.GetBytes("UnityFS\0"), BE(7, 4), Encoding.ASCII.GetBytes("5.x.x\0" + "2020.3.1f1\0"), new byte[8], BE((ulong)ci.Length, 4), BE((ulong)info.Length, 4), BE(0x43, 4));
         head = Util.Cat(head, new byte[(16 - head.Length % 16) % 16]);
