@@ -54,12 +54,22 @@ internal static class TmpStatic
     else throw new Exception(Bad(src));
     return o;
   }
+  /// <summary>
+  /// Runs a parse and turns the exceptions that bad data raises into the file's error message.
+  /// </summary>
+  static void Parse(string src, Action a)
+  {
+    try { a(); }
+    catch (InvalidDataException) { throw new Exception(Bad(src)); }
+    catch (ArgumentException) { throw new Exception(Bad(src)); }
+    catch (IndexOutOfRangeException) { throw new Exception(Bad(src)); }
+  }
   static byte[] Sub(byte[] b, int at, int n) { byte[] r = new byte[n]; Buffer.BlockCopy(b, at, r, 0, n); return r; }
   public static Bundle ReadBundle(string src)
   {
     byte[] b = File.ReadAllBytes(src);
     var bu = new Bundle();
-    try
+    Parse(src, () =>
     {
       var r = new R { B = b, P = 8, Big = true };
       bu.Version = r.I32(); bu.UnityVersion = r.Z(); bu.Revision = r.Z(); r.I64();
@@ -86,10 +96,7 @@ internal static class TmpStatic
         if (n.Offset < 0 || n.Size < 0 || n.Offset + n.Size > bu.Data.Length) throw new InvalidDataException();
         bu.Nodes.Add(n);
       }
-    }
-    catch (InvalidDataException) { throw new Exception(Bad(src)); }
-    catch (ArgumentException) { throw new Exception(Bad(src)); }
-    catch (IndexOutOfRangeException) { throw new Exception(Bad(src)); }
+    });
     return bu;
   }
   /// <summary>
@@ -136,7 +143,7 @@ internal static class TmpStatic
   public static Sf ReadSf(byte[] file, string src)
   {
     var sf = new Sf { File = file };
-    try
+    Parse(src, () =>
     {
       var h = new R { B = file, P = 8, Big = true };
       sf.Version = h.I32(); sf.DataOffset = (uint)h.I32();
@@ -181,10 +188,7 @@ internal static class TmpStatic
         if (o.Type < 0 || o.Type >= nt || o.Start < 0 || sf.DataOffset + o.Start + o.Size > file.Length) throw new InvalidDataException();
         sf.Objs.Add(o);
       }
-    }
-    catch (InvalidDataException) { throw new Exception(Bad(src)); }
-    catch (ArgumentException) { throw new Exception(Bad(src)); }
-    catch (IndexOutOfRangeException) { throw new Exception(Bad(src)); }
+    });
     return sf;
   }
   public static byte[] Data(Sf sf, Obj o) { return Sub(sf.File, (int)(sf.DataOffset + o.Start), (int)o.Size); }
@@ -235,10 +239,7 @@ internal static class TmpStatic
   public static Dictionary<string, int[]> Fields(List<TNode> tree, byte[] d, string src)
   {
     var f = new Dictionary<string, int[]>(StringComparer.Ordinal);
-    try { if (Walk(tree, 0, d, 0, "", (p, s, e) => { if (p.Length > 0 && p.IndexOf('.') < 0) f[p] = new[] { s, e }; }) != d.Length) throw new InvalidDataException(); }
-    catch (InvalidDataException) { throw new Exception(Bad(src)); }
-    catch (ArgumentException) { throw new Exception(Bad(src)); }
-    catch (IndexOutOfRangeException) { throw new Exception(Bad(src)); }
+    Parse(src, () => { if (Walk(tree, 0, d, 0, "", (p, s, e) => { if (p.Length > 0 && p.IndexOf('.') < 0) f[p] = new[] { s, e }; }) != d.Length) throw new InvalidDataException(); });
     return f;
   }
   public static byte[] Apply(byte[] d, List<Tuple<int, int, byte[]>> edits, string src)

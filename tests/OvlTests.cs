@@ -119,7 +119,8 @@ public class OvlTests
     public void OvlRefusesForeignBlobAndMissingOodle()
     {
         var p = Files("TARIBCO9");
-        Assert.Equal(Tuple.Create(1, "ملف تعريب غير صالح"), Tuple.Create(Run(new[] { "ovl" }.Concat(p).ToArray()).Item1, Run(new[] { "ovl" }.Concat(p).ToArray()).Item3.Trim()));
+        var r = Run(new[] { "ovl" }.Concat(p).ToArray());
+        Assert.Equal(Tuple.Create(1, "ملف تعريب غير صالح"), Tuple.Create(r.Item1, r.Item3.Trim()));
         p = Files(oodle: false);
         var ps = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Tarib.exe") + "\" ovl " + string.Join(" ", p.Select(x => "\"" + x + "\"")))
             { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true, StandardErrorEncoding = Utf8 };

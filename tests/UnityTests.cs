@@ -69,14 +69,13 @@ public class UnityTests
         long meta = m.Length, data = (head + meta + 15) / 16 * 16;
         var f = new MemoryStream();
         Action<ulong, int> h = (x, n) => f.Write(BE(x, n), 0, n);
-        if (v >= 22) { h(0, 16); f.WriteByte(big ? (byte)1 : (byte)0); h(0, 3); h((ulong)meta, 4); h(0, 8); h((ulong)data, 8); h(0, 8); }
+        if (v >= 22) { h(0, 8); h((ulong)v, 4); h(0, 4); f.WriteByte(big ? (byte)1 : (byte)0); h(0, 3); h((ulong)meta, 4); h(0, 8); h((ulong)data, 8); h(0, 8); }
         else { h((ulong)meta, 4); h(0, 4); h((ulong)v, 4); h((ulong)data, 4); f.WriteByte(big ? (byte)1 : (byte)0); h(0, 3); }
         f.Write(m.ToArray(), 0, (int)meta);
         f.SetLength(data);
         foreach (var o in objs) { f.SetLength((f.Length - data + 7) / 8 * 8 + data); f.Position = f.Length; f.Write(o.Item3, 0, o.Item3.Length); }
         byte[] r = f.ToArray();
         if (v >= 22) BE((ulong)r.Length, 8).CopyTo(r, 24); else BE((ulong)r.Length, 4).CopyTo(r, 4);
-        if (v >= 22) BE((ulong)v, 4).CopyTo(r, 8);
         return r;
     }
 
