@@ -20,13 +20,13 @@ internal static class Program
                     using (ZipArchive pkg = ZipFile.OpenRead(a[2]))
                     {
                         int skipped;
-                        note = ZipMod.Apply(a[1], a[3], pkg.Entries.ToList(), a[4], out skipped);
+                        note = ZipMod.Apply(a[1], a[3], pkg.Entries.ToList(), Path.GetFullPath(a[4]), out skipped);
                         Console.WriteLine(note + " " + skipped);
                     }
                     return 0;
                 case "restore": ZipMod.Restore(a[1], a[2]); return 0;
                 case "cleanup": ZipMod.CleanupBackup(a[1]); return 0;
-                case "json": Console.WriteLine(ZipMod.SetJsonString(a[1], a[2], a[3], a[4])); return 0;
+                case "json": Console.WriteLine(ZipMod.SetJsonString(Path.GetFullPath(a[1]), a[2], a[3], Path.GetFullPath(a[4]))); return 0;
                 case "unjson": ZipMod.RestoreJsonString(a[1]); return 0;
             }
             Console.Error.WriteLine("usage: Tarib ovl|unity|usm|zip|restore|cleanup|json|unjson <args> (see README.md)");

@@ -122,13 +122,13 @@ public class ZipTests
     [Fact]
     public void JsonSetKeepsFirstValueAndUnjsonRestores()
     {
-        string d = Temp(), j = Path.Combine(d, "settings.json"), rec = Path.Combine(d, "rec", "lang.txt");
+        string d = Temp(), j = "settings.json", rec = "lang.txt"; Directory.SetCurrentDirectory(d);
         string orig = "{\n  \"lang\": \"en\",\n  \"x\": \"y\"\n}";
         File.WriteAllText(j, orig);
         Assert.Equal("1", Run("json", j, "lang", "ar", rec).Item2.Trim());
         Assert.Equal("1", Run("json", j, "lang", "fr", rec).Item2.Trim());
         Assert.Equal(orig.Replace("\"en\"", "\"fr\""), File.ReadAllText(j));
-        Assert.EndsWith("\nlang\nen", File.ReadAllText(rec));
+        Assert.Equal(Path.Combine(Directory.GetCurrentDirectory(), j) + "\nlang\nen", File.ReadAllText(rec));
         Run("unjson", rec);
         Assert.Equal(orig, File.ReadAllText(j));
         Assert.False(File.Exists(rec));
