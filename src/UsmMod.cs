@@ -74,7 +74,7 @@ internal static class UsmMod
   static void Cells(byte[] b, int t0, Action<string, string, int, int, int> cell)
   {
     int bas = t0 + 8;
-    int rb = (int)BE32(b, t0 + 8), soff = (int)BE32(b, t0 + 12);
+    int rb = BE16(b, t0 + 10), soff = (int)BE32(b, t0 + 12);
     int tname = (int)BE32(b, t0 + 20);
     int nf = BE16(b, t0 + 24), rsize = BE16(b, t0 + 26);
     int rcount = (int)BE32(b, t0 + 28);

@@ -49,6 +49,7 @@ public class UsmTests
         byte[] f = Cat(cs.ToArray());
         BE((ulong)f.Length, 4).CopyTo(f, 69);
         BE((ulong)(f.Length - cs[6].Length), 8).CopyTo(f, cs[0].Length + cs[1].Length + 69);
+        f[cs[0].Length + cs[1].Length + 41] = 1;   // the seek table's byte 9: strings in UTF-8
         string p = Path.Combine(dir, "intro.usm");
         File.WriteAllBytes(p, f);
         return p;
