@@ -122,7 +122,7 @@ public class ZipTests
     [Fact]
     public void JsonSetKeepsFirstValueAndUnjsonRestores()
     {
-        string d = Temp(), j = "settings.json", rec = "lang.txt"; Directory.SetCurrentDirectory(d);
+        string d = Temp(), j = "settings.json", rec = "lang.txt", back = Directory.GetCurrentDirectory(); Directory.SetCurrentDirectory(d);
         string orig = "{\n  \"lang\": \"en\",\n  \"x\": \"y\"\n}";
         File.WriteAllText(j, orig);
         Assert.Equal("1", Run("json", j, "lang", "ar", rec).Item2.Trim());
@@ -135,5 +135,6 @@ public class ZipTests
         Assert.Equal("0", Run("json", j, "missing", "v", rec).Item2.Trim());
         Assert.Equal(orig, File.ReadAllText(j));
         Assert.False(File.Exists(rec));
+        Directory.SetCurrentDirectory(back);
     }
 }
