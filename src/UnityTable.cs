@@ -8,15 +8,10 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Drawing;
-using System.Drawing.Imaging;
 using System.Globalization;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Text;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
 
 internal static class UnityTable
 {
