@@ -56,7 +56,7 @@ internal static class CobraOvl
         if (!Environment.Is64BitProcess) throw new Exception("أداة التثبيت تحتاج Windows 64-bit");
         string[] cand = Directory.GetFiles(gameDir, "oo2core_*_win64.dll")
             .OrderBy(x => x, StringComparer.OrdinalIgnoreCase).ToArray();
-        if (cand.Length == 0) throw new Exception("صيغة ملف غير مفهومة في نسختك من اللعبة: oo2core_9_win64.dll");
+        if (cand.Length == 0) throw Bad("oo2core_9_win64.dll");
         string dll = cand[cand.Length - 1];
         IntPtr h = LoadLibrary(dll);
         if (h == IntPtr.Zero) throw new Exception("تعذر تحميل oo2core_9_win64.dll من مجلد اللعبة");
@@ -82,7 +82,7 @@ internal static class CobraOvl
         public int ArchivesAt, MetaAt;        // sizes that must track the payload
         public int NumFiles;
         public string[] Files;
-        public Dictionary<int, string> Ext = new Dictionary<int, string>();  // buffer -> kind|align
+        public Dictionary<int, string> Ext = new Dictionary<int, string>();  // file -> extension|mime version
         public int HeadSize;
         public int PoolsAt, RootsAt, FragsAt, DatasAt, BufsAt, GroupsAt;
         public long USize;
@@ -124,66 +124,66 @@ internal static class CobraOvl
         o.Compression = (int)(flags >> 7 & 7);
         if ((o.Compression != 0 && o.Compression != 1 && o.Compression != 4) || (flags & 0x4000) != 0) throw Bad(name);
         uint stringBufSize = BitConverter.ToUInt32(data, 16);
-        int bundleMetaSize = BitConverter.ToInt32(data, 24);
-        int numFixups = BitConverter.ToUInt16(data, 28);
-        int numExports = BitConverter.ToUInt16(data, 30);
+        int numAuxEntries = BitConverter.ToInt32(data, 24);
+        int numIncludedOvls = BitConverter.ToUInt16(data, 28);
+        int numMimes = BitConverter.ToUInt16(data, 30);
         o.NumFiles = BitConverter.ToInt32(data, 32);
-        int unkSize = BitConverter.ToInt32(data, 40);
-        int unkCount = BitConverter.ToInt32(data, 44);
-        int unkSec = BitConverter.ToInt32(data, 64);
-        int unkSec2 = BitConverter.ToInt32(data, 80);
-        int unkSec3 = BitConverter.ToInt32(data, 92);
-        if (unkCount != 1 || unkSec != 0) throw Bad(name);
+        int numDependencies = BitConverter.ToInt32(data, 40);
+        int numArchives = BitConverter.ToInt32(data, 44);
+        int numStreamFiles = BitConverter.ToInt32(data, 64);
+        int archiveNamesSize = BitConverter.ToInt32(data, 80);
+        int numTriplets = BitConverter.ToInt32(data, 92);
+        if (numArchives != 1 || numStreamFiles != 0) throw Bad(name);
         int p = 144;
         int stringBufPos = p;
         p += (int)stringBufSize;
-        var fixups = new List<int[]>();
-        var exportNames = new List<string>();
-        for (int i = 0; i < numExports; i++)
+        var mimes = new List<int[]>();
+        var mimeNames = new List<string>();
+        for (int i = 0; i < numMimes; i++)
         {
-            exportNames.Add(ZAt(data, stringBufPos + BitConverter.ToInt32(data, p)));
-            fixups.Add(new[] { BitConverter.ToInt32(data, p + 12), BitConverter.ToInt32(data, p + 16), BitConverter.ToInt32(data, p + 20) });
+            mimeNames.Add(ZAt(data, stringBufPos + BitConverter.ToInt32(data, p)));
+            mimes.Add(new[] { BitConverter.ToInt32(data, p + 12), BitConverter.ToInt32(data, p + 16), BitConverter.ToInt32(data, p + 20) });
             p += 32;
         }
-        p += 3 * unkSec3;
-        p += (4 - (3 * unkSec3) % 4) % 4;
+        p += 3 * numTriplets;
+        p += (4 - (3 * numTriplets) % 4) % 4;
         o.Files = new string[o.NumFiles];
         for (int fi = 0; fi < o.NumFiles; fi++)
         {
             o.Files[fi] = ZAt(data, stringBufPos + BitConverter.ToInt32(data, p));
             p += 12;
         }
-        p += unkSec2;
+        p += archiveNamesSize;
         o.ArchivesAt = p;
         int ar = p;
         int nPools = BitConverter.ToInt32(data, ar + 12);
         int nDatas = BitConverter.ToUInt16(data, ar + 16);
-        int nUnks2 = BitConverter.ToUInt16(data, ar + 18);
+        int nPoolGroups = BitConverter.ToUInt16(data, ar + 18);
         int nGroups = BitConverter.ToInt32(data, ar + 20);
         int nBufs = BitConverter.ToInt32(data, ar + 24);
         int nFrags = BitConverter.ToInt32(data, ar + 28);
         int nRoots = BitConverter.ToInt32(data, ar + 32);
-        uint rawSize = BitConverter.ToUInt32(data, ar + 40);
+        uint setDataSize = BitConverter.ToUInt32(data, ar + 40);
         uint comprSize = BitConverter.ToUInt32(data, ar + 44);
         o.USize = BitConverter.ToInt64(data, ar + 48);
         o.PoolsStart = BitConverter.ToUInt32(data, ar + 56);
         o.PoolsEnd = BitConverter.ToUInt32(data, ar + 60);
         p += 68;
-        p += 4 * numFixups + 12 * bundleMetaSize + 20 * unkSize;
+        p += 4 * numIncludedOvls + 12 * numAuxEntries + 20 * numDependencies;
         o.MetaAt = p; p += 8;
         o.Eof = p;
         if (o.Eof + comprSize != data.Length || o.USize <= 0 || o.USize > int.MaxValue) throw Bad(name);
 
-        for (int i = 0; i < fixups.Count; i++)
+        for (int i = 0; i < mimes.Count; i++)
         {
-            string fe = exportNames[i];
+            string fe = mimeNames[i];
             fe = fe.Substring(fe.LastIndexOf(':') + 1);
-            for (int x = fixups[i][1]; x < fixups[i][1] + fixups[i][2]; x++) o.Ext[x] = fe + "|" + fixups[i][0];
+            for (int x = mimes[i][1]; x < mimes[i][1] + mimes[i][2]; x++) o.Ext[x] = fe + "|" + mimes[i][0];
         }
 
         o.Dec = Decompress(o, data, o.Eof, (int)comprSize, (int)o.USize, name);
         byte[] d = o.Dec;
-        int q = 4 * nUnks2;
+        int q = 4 * nPoolGroups;
         o.PoolsAt = q;
         o.PoolSize = new uint[nPools];
         o.PoolOff = new uint[nPools];
@@ -235,10 +235,10 @@ internal static class CobraOvl
             o.FragSP[i] = BitConverter.ToInt32(d, q + 8); o.FragSO[i] = BitConverter.ToUInt32(d, q + 12);
             q += 16;
         }
-        uint numPointers = BitConverter.ToUInt32(d, q), numArraySizes = BitConverter.ToUInt32(d, q + 4);
+        uint numSets = BitConverter.ToUInt32(d, q), numAssets = BitConverter.ToUInt32(d, q + 4);
         if (BitConverter.ToUInt32(d, q + 8) != 0x3F7FBFFF || BitConverter.ToUInt32(d, q + 12) != 0x01020408 ||
-            16UL + 12UL * numPointers + 24UL * numArraySizes != rawSize) throw Bad(name);
-        q += (int)rawSize;
+            16UL + 12UL * numSets + 24UL * numAssets != setDataSize) throw Bad(name);
+        q += (int)setDataSize;
         o.HeadSize = q;
         long expect = o.PoolsStart;
         for (int i = 0; i < nPools; i++)
@@ -343,19 +343,19 @@ internal static class CobraOvl
     private static int ReplaceFaces(Ovl o, Dictionary<string, byte[]> faces, string name)
     {
         int n = 0;
-        for (int bi = 0; bi < o.NumFiles; bi++)
+        for (int fi = 0; fi < o.NumFiles; fi++)
         {
             string rk;
-            if (!o.Ext.TryGetValue(bi, out rk) || !rk.StartsWith("fct|")) continue;
-            string family = o.Files[bi];
+            if (!o.Ext.TryGetValue(fi, out rk) || !rk.StartsWith("fct|")) continue;
+            string family = o.Files[fi];
             if (!faces.Keys.Any(k => k.StartsWith(family + "|"))) continue;
-            int ri = RootOf(o, bi);
+            int ri = RootOf(o, fi);
             if (ri < 0 || o.RootPool[ri] < 0) throw Bad(name);
             int pool = o.RootPool[ri];
             uint off = o.RootOff[ri];
             int boff = PoolPos(o, pool) + (int)off;
             long csize = BitConverter.ToInt64(o.Dec, boff + 32);
-            int block = OnlyBuf(o, bi, name);
+            int block = OnlyBuf(o, fi, name);
             byte[] src = ReadBuf(o, block);
             using (MemoryStream ns = new MemoryStream())
             {
@@ -366,8 +366,8 @@ internal static class CobraOvl
                     {
                         long len = BitConverter.ToInt64(o.Dec, boff + 40 + (16 * id) + (8 * lod));
                         if (len == 0) continue;
-                        byte[] sub; byte[] faceN;
-                        if (faces.TryGetValue(family + "|" + id + "|" + lod, out faceN)) { sub = faceN; n++; }
+                        byte[] sub; byte[] face;
+                        if (faces.TryGetValue(family + "|" + id + "|" + lod, out face)) { sub = face; n++; }
                         else sub = Sub(src, (int)p, (int)len);
                         p += len;
                         ns.Write(sub, 0, sub.Length);
@@ -501,13 +501,13 @@ internal static class CobraOvl
     {
         aligned = zeroed = 0;
         int n = 0;
-        for (int bi = 0; bi < o.NumFiles; bi++)
+        for (int fi = 0; fi < o.NumFiles; fi++)
         {
             string rk;
-            if (!o.Ext.TryGetValue(bi, out rk) || !rk.StartsWith("gfx|")) continue;
-            int ri = RootOf(o, bi);
+            if (!o.Ext.TryGetValue(fi, out rk) || !rk.StartsWith("gfx|")) continue;
+            int ri = RootOf(o, fi);
             if (ri < 0 || o.RootPool[ri] < 0) throw Bad(name);
-            int block = OnlyBuf(o, bi, name);
+            int block = OnlyBuf(o, fi, name);
             byte[] src = ReadBuf(o, block);
             string sig = Encoding.ASCII.GetString(src, 0, 3);
             bool zl = sig == "CFX" || sig == "CWS";
