@@ -91,10 +91,9 @@ internal static class UnityTable
         var reps = new Dictionary<string, int>(StringComparer.Ordinal);
         int[] key = null, col = null;
         bool ok = true;
-        Action<string, int, int> cb = null;
         // The walk reports the key and text spans of each row element before the row path itself;
         // the row callback then pairs them, so both must be set, or the walk is marked failed.
-        cb = delegate (string pth, int s, int e)
+        Action<string, int, int> cb = delegate (string pth, int s, int e)
         {
           if (pth == keyPath) key = new int[] { s, e };
           else if (pth == colPath) col = new int[] { s, e };
@@ -125,10 +124,10 @@ internal static class UnityTable
           }
         };
         // Parse errors from the walk are turned into the file's error message with the table name.
-        int e2; try { e2 = TmpStatic.Walk(tr, 0, d, 0, "", cb); } catch (InvalidDataException) { throw new Exception(bad + " (" + nm + ")"); } catch (ArgumentException) { throw new Exception(bad + " (" + nm + ")"); } catch (IndexOutOfRangeException) { throw new Exception(bad + " (" + nm + ")"); }
+        int end; try { end = TmpStatic.Walk(tr, 0, d, 0, "", cb); } catch (InvalidDataException) { throw new Exception(bad + " (" + nm + ")"); } catch (ArgumentException) { throw new Exception(bad + " (" + nm + ")"); } catch (IndexOutOfRangeException) { throw new Exception(bad + " (" + nm + ")"); }
         // The walk must consume exactly all object bytes, or the layout is treated as not
         // understood.
-        if (!ok || e2 != d.Length) throw new Exception(bad + " (" + nm + ")");
+        if (!ok || end != d.Length) throw new Exception(bad + " (" + nm + ")");
       }
       if (ed.Count > 0) newData[o.PathId] = TmpStatic.Apply(d, ed, src);
     }

@@ -74,9 +74,9 @@ internal static class UsmMod
     int rcount = (int)BE32(b, t0 + 28);
     Func<int, string> str = delegate (int o)
     {
-      int s = bas + soff + o, e2 = s;
-      while (e2 < b.Length && b[e2] != 0) e2++;
-      return Encoding.ASCII.GetString(b, s, e2 - s);
+      int s = bas + soff + o, e = s;
+      while (e < b.Length && b[e] != 0) e++;
+      return Encoding.ASCII.GetString(b, s, e - s);
     };
     string tn = str(tname);
     int p = t0 + 32;
@@ -149,9 +149,9 @@ internal static class UsmMod
               // Example: pl=32, preLen 3 and 40 translated bytes give newLen 45 (including 2 zero
               // bytes at the end), total 97, npad 31, so a 128-byte chunk whose size field reads
               // 120.
-              int preLen = ts - (pl + 20), newLen = preLen + tl.Length + 2, oldLen = pl + 20 + newLen;
-              int npad = (32 - (oldLen % 32)) % 32;
-              var ob = new byte[oldLen + npad];
+              int preLen = ts - (pl + 20), newLen = preLen + tl.Length + 2, total = pl + 20 + newLen;
+              int npad = (32 - (total % 32)) % 32;
+              var ob = new byte[total + npad];
               Array.Copy(cb, 0, ob, 0, pl + 20 + preLen);
               Array.Copy(tl, 0, ob, pl + 20 + preLen, tl.Length);
               PutBE(ob, 4, (ulong)(ob.Length - 8), 4);
@@ -174,8 +174,8 @@ internal static class UsmMod
       }
       if (pos != len) throw new InvalidDataException("USM: bytes after the last chunk");
     }
-    long newLen2 = len;
-    if (chunks.Count > 0) { var lch = chunks[chunks.Count - 1]; newLen2 = lch.NewOff + (lch.Bytes != null ? lch.Bytes.Length : (8 + (long)lch.Size)); }
+    long outLen = len;
+    if (chunks.Count > 0) { var lch = chunks[chunks.Count - 1]; outLen = lch.NewOff + (lch.Bytes != null ? lch.Bytes.Length : (8 + (long)lch.Size)); }
     var starts = new long[chunks.Count];
     for (int i = 0; i < chunks.Count; i++) starts[i] = chunks[i].Off;
     // Maps an old file offset to the new one through the chunk that contains it; e.g. a chunk
@@ -202,9 +202,9 @@ internal static class UsmMod
         {
           int cl = CellSize(typ);
           if (tname == "CRIUSF_DIR_STREAM" && col == "filesize" && row == 0 && cl >= 4)
-            PutBE(c, at, (ulong)newLen2, cl);
+            PutBE(c, at, (ulong)outLen, cl);
           else if (tname == "SUBTITLE_HDRINFO" && col == "content_xsize" && cl >= 4)
-            PutBE(c, at, Math.Max(GetBE(c, at, cl), (ulong)xsize), cl);
+            PutBE(c, at, Math.Max(GetBE(c, at, cl), xsize), cl);
           else if (col == "ofs_byte" && cl >= 4)
             PutBE(c, at, (ulong)moved((long)GetBE(c, at, cl)), cl);
         });
@@ -223,7 +223,7 @@ internal static class UsmMod
         long left = runEnd - runStart;
         while (left > 0)
         {
-          int n = src.Read(buf, 0, (int)Math.Min((long)buf.Length, left));
+          int n = src.Read(buf, 0, (int)Math.Min(buf.Length, left));
           if (n <= 0) throw new EndOfStreamException();
           dst.Write(buf, 0, n); left -= n;
         }
@@ -241,7 +241,7 @@ internal static class UsmMod
       flushRun();
       // The written length must match the length predicted from the new chunk offsets, or the
       // output is rejected.
-      if (dst.Length != (edited > 0 ? newLen2 : len)) throw new InvalidDataException("USM: wrong size written");
+      if (dst.Length != (edited > 0 ? outLen : len)) throw new InvalidDataException("USM: wrong size written");
     }
     note = edited == 0
       ? Path.GetFileName(from) + ": no subtitle line matched (left English)"
