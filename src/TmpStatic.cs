@@ -178,8 +178,8 @@ internal static class TmpStatic
         r.P = ss + sl;
         if (sf.Version >= 21) { int deps = r.I32(); r.P += 4 * deps; }
       }
-      int no2 = r.I32();
-      for (int i = 0; i < no2; i++)
+      int nObjs = r.I32();
+      for (int i = 0; i < nObjs; i++)
       {
         r.Align(4);
         var o = new Obj { PathId = r.I64(), StartAt = r.P };

@@ -600,7 +600,7 @@ internal static class ZipMod
             long moddedEnd = File.Exists(modded) ? long.Parse(File.ReadAllText(modded).Trim()) : -1;
             // Only cut back when the archive still has the length this tool left it with.
             if (File.Exists(zip))
-                using (var f = ZipMod.OpenRW(zip))
+                using (var f = OpenRW(zip))
                     if (f.Length >= end && (moddedEnd < 0 || f.Length == moddedEnd)) f.SetLength(end);
             // The length records are deleted whether or not the archive was cut, so a later
             // Restore does nothing.
